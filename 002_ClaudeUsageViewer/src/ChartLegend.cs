@@ -20,6 +20,13 @@ internal sealed class ChartLegend : Control
     }
 
     /// <summary>
+    /// Mono's Windows Forms has no Control.LogicalToDeviceUnits, so there the value stays as it is
+    /// (96 DPI); on .NET Framework the control's own scaling applies.
+    /// </summary>
+    private new int LogicalToDeviceUnits(int value) =>
+        (int?)typeof(Control).GetMethod(nameof(LogicalToDeviceUnits), [typeof(int)])?.Invoke(this, [value]) ?? value;
+
+    /// <summary>
     /// Items and palette are set together so the legend repaints once.
     /// </summary>
     public void SetItems(IReadOnlyList<(string Name, Color Color)> items, ThemePalette palette)

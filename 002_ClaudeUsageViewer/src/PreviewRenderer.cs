@@ -412,6 +412,17 @@ internal static class PreviewRenderer {
     }
 
     /// <summary>
+    /// Mono's DrawToBitmap paints only the control itself, so there each child is painted over its
+    /// parent at its place on the form, the frontmost last.
+    /// </summary>
+    private static void DrawChildren(Form form, Control parent, Bitmap bitmap) {
+        foreach (var child in parent.Controls.Cast<Control>().Where(child => child.Visible).Reverse()) {
+            child.DrawToBitmap(bitmap, new Rectangle(parent.PointToScreen(child.Location) - (Size)form.Location, child.Size));
+            DrawChildren(form, child, bitmap);
+        }
+    }
+
+    /// <summary>
     /// Show comes first so the prepare callback can focus controls on a live window. Update flushes
     /// pending paints before capture, and Hide keeps the form alive for the next render. The bitmap
     /// spans the whole form size.
@@ -421,6 +432,7 @@ internal static class PreviewRenderer {
         form.Show(); prepare?.Invoke(form); form.Update();
         using var bitmap = new Bitmap(form.Width, form.Height);
         form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size));
+        if (Type.GetType("Mono.Runtime") is not null) DrawChildren(form, form, bitmap);
         bitmap.Save(path, ImageFormat.Png);
         form.Hide();
     }

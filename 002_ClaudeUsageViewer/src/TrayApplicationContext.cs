@@ -303,15 +303,13 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 ? new UsageForm(
                     _ => UsageForm.DemoReport(DateOnly.FromDateTime(DateTime.Now)),
                     _settings.Theme,
-                    demo: true,
-                    owned: true)
+                    demo: true)
                 : new UsageForm(
                     token => _usageLog.Read(
                         DateOnly.FromDateTime(DateTime.Now),
                         TimeZoneInfo.Local,
                         token),
-                    _settings.Theme,
-                    owned: true);
+                    _settings.Theme);
             _usage.Show();
         }
         else

@@ -43,6 +43,13 @@ internal sealed class UsageChart : Control
         SetStyle(ControlStyles.Selectable | ControlStyles.ResizeRedraw, true);
     }
 
+    /// <summary>
+    /// Mono's Windows Forms has no Control.LogicalToDeviceUnits, so there the value stays as it is
+    /// (96 DPI); on .NET Framework the control's own scaling applies.
+    /// </summary>
+    private new int LogicalToDeviceUnits(int value) =>
+        (int?)typeof(Control).GetMethod(nameof(LogicalToDeviceUnits), [typeof(int)])?.Invoke(this, [value]) ?? value;
+
     /// <summary>Width of one day's slot.</summary>
     private int Slot => LogicalToDeviceUnits(44);
 

@@ -187,10 +187,10 @@ internal sealed class UsageForm : ThemedForm
 		// The token chart always shows all four token types, whatever figure is selected above.
 		_tokens.SetData(labels,
 		[
-			new("入力トークン", InputColor, days.Select(day => day.InputTokens).ToArray()),
-			new("入力キャッシュ（ヒット）", CacheReadColor, days.Select(day => day.CacheReadTokens).ToArray()),
-			new("入力キャッシュ（ミス）", CacheWriteColor, days.Select(day => day.CacheWriteTokens).ToArray()),
-			new("出力トークン", OutputColor, days.Select(day => day.OutputTokens).ToArray())
+			new("入力トークン", InputColor, days.Select(day => (double)day.InputTokens).ToArray()),
+			new("入力キャッシュ（ヒット）", CacheReadColor, days.Select(day => (double)day.CacheReadTokens).ToArray()),
+			new("入力キャッシュ（ミス）", CacheWriteColor, days.Select(day => (double)day.CacheWriteTokens).ToArray()),
+			new("出力トークン", OutputColor, days.Select(day => (double)day.OutputTokens).ToArray())
 		], value => value.ToString("N0", CultureInfo.InvariantCulture), null, Describe);
 
 		// Rebuilds the daily chart from the new report while keeping the figure the user picked.

@@ -1,0 +1,8 @@
+namespace ClaudeUsageViewer;
+
+internal enum ThemeMode
+{
+    System,
+    Light,
+    Dark
+}
