@@ -12,14 +12,19 @@ internal sealed class ThemedInputBorder : Control
     {
         _editor = editor;
         editor.BorderStyle = BorderStyle.None;
-        editor.Dock = DockStyle.Fill;
         editor.GotFocus += (_, _) => Invalidate();
         editor.LostFocus += (_, _) => Invalidate();
         DoubleBuffered = true;
         SetStyle(ControlStyles.ResizeRedraw, true);
-        Padding = new Padding(8, 6, 8, 4);
-        Height = editor.PreferredHeight + Padding.Vertical;
+        Height = editor.PreferredHeight + 10;
         Controls.Add(editor);
+    }
+
+    /// <summary>The box is centred with an 8 px inset, leaving the edges to the border.</summary>
+    protected override void OnLayout(LayoutEventArgs levent)
+    {
+        base.OnLayout(levent);
+        _editor.SetBounds(8, (Height - _editor.Height) / 2, Width - 16, _editor.Height);
     }
 
     protected override void OnBackColorChanged(EventArgs e)
