@@ -208,7 +208,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    private void AcceptSnapshot(UsageSnapshot snapshot, DateTimeOffset now)
+    internal void AcceptSnapshot(UsageSnapshot snapshot, DateTimeOffset now)
     {
         // The snapshot is stored before the tracker runs, so a notification and the displayed
         // values always come from the same read.
