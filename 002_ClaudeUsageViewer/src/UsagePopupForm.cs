@@ -3,16 +3,17 @@ namespace ClaudeUsageViewer;
 /// <summary>
 /// The hover popup beside the tray icon: both windows' lines, shown without taking activation and
 /// without a taskbar entry. With compact set it is the base of CompactUsageForm, a small window of
-/// its own.
+/// its own. The lines are painted on the form itself, with no child controls, so every point of
+/// the compact window reaches its own hit test and drags it.
 /// </summary>
 internal class UsagePopupForm : ThemedForm
 {
+    private static readonly Font Summary = new("Yu Gothic UI", 13f, FontStyle.Bold);
+    private static readonly Font Reset = new("Yu Gothic UI", 9f);
+    private const TextFormatFlags LineFormat = TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix;
+
     private readonly bool _compact;
-    private readonly Label _fiveHour = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
-    private readonly Label _fiveHourReset = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
-    private readonly Label _weekly = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
-    private readonly Label _weeklyReset = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
-    private readonly TableLayoutPanel _layout;
+    private TrayPresentation? _presentation;
 
     public UsagePopupForm(bool compact = false)
     {
@@ -22,19 +23,8 @@ internal class UsagePopupForm : ThemedForm
         StartPosition = FormStartPosition.Manual;
         ShowInTaskbar = compact;
         TopMost = !compact;
-        AutoScaleMode = AutoScaleMode.Dpi;
-        Font = new Font("Yu Gothic UI", 9f);
+        DoubleBuffered = true;
         ClientSize = new Size(272, 124);
-        // The 1 px padding leaves the edge free for the border drawn in OnPaint.
-        Padding = new Padding(1);
-        _layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(14, 8, 14, 8), ColumnCount = 1, RowCount = 4 };
-        foreach (var (label, height, size) in new[] { (_fiveHour, 32, 13f), (_fiveHourReset, 22, 9f), (_weekly, 32, 13f), (_weeklyReset, 22, 9f) })
-        {
-            label.Font = new Font("Yu Gothic UI", size, size > 9f ? FontStyle.Bold : FontStyle.Regular);
-            _layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
-            _layout.Controls.Add(label);
-        }
-        Controls.Add(_layout);
         SetTheme(ThemeMode.System);
     }
 
@@ -47,17 +37,8 @@ internal class UsagePopupForm : ThemedForm
         {
             SetTheme(theme);
         }
-        _fiveHour.Text = presentation.FiveHourSummary;
-        _fiveHour.ForeColor = Palette.QuotaColor(presentation.FiveHourRemaining);
-        _fiveHourReset.Text = presentation.FiveHourReset;
-        _weekly.Text = presentation.WeeklySummary;
-        _weeklyReset.Text = presentation.WeeklyReset;
-    }
-
-    protected override void OnPaletteChanged()
-    {
-        _fiveHourReset.ForeColor = Palette.Muted;
-        _weeklyReset.ForeColor = Palette.Muted;
+        _presentation = presentation;
+        Invalidate();
     }
 
     public void ShowAt(Rectangle trayBounds)
@@ -66,16 +47,29 @@ internal class UsagePopupForm : ThemedForm
         Show();
     }
 
-    /// <summary>Throws when a line's text does not fit its label.</summary>
+    /// <summary>
+    /// The four lines, top to bottom: five-hour summary and reset, weekly summary and reset, each in
+    /// its own row inside a 14 px margin.
+    /// </summary>
+    private IEnumerable<(string Text, Font Font, Color Color, Rectangle Row)> Lines()
+    {
+        var presentation = _presentation ?? TrayPresentation.Create(null, false, false, DateTimeOffset.UtcNow);
+        var width = ClientSize.Width - 28;
+        yield return (presentation.FiveHourSummary, Summary, Palette.QuotaColor(presentation.FiveHourRemaining), new Rectangle(14, 8, width, 32));
+        yield return (presentation.FiveHourReset, Reset, Palette.Muted, new Rectangle(14, 40, width, 22));
+        yield return (presentation.WeeklySummary, Summary, Palette.Text, new Rectangle(14, 62, width, 32));
+        yield return (presentation.WeeklyReset, Reset, Palette.Muted, new Rectangle(14, 94, width, 22));
+    }
+
+    /// <summary>Throws when a line's text does not fit its row.</summary>
     public void VerifyLayout()
     {
-        _layout.PerformLayout();
-        foreach (var label in new[] { _fiveHour, _fiveHourReset, _weekly, _weeklyReset })
+        foreach (var (text, font, _, row) in Lines())
         {
-            var needed = TextRenderer.MeasureText(label.Text, label.Font);
-            if (needed.Width > label.ClientSize.Width || needed.Height > label.ClientSize.Height)
+            var needed = TextRenderer.MeasureText(text, font, row.Size, LineFormat);
+            if (needed.Width > row.Width || needed.Height > row.Height)
             {
-                throw new InvalidOperationException($"Popup text does not fit: {label.Text}");
+                throw new InvalidOperationException($"Popup text does not fit: {text}");
             }
         }
     }
@@ -100,6 +94,10 @@ internal class UsagePopupForm : ThemedForm
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
+        foreach (var (text, font, color, row) in Lines())
+        {
+            TextRenderer.DrawText(e.Graphics, text, font, row, color, LineFormat);
+        }
         using var pen = new Pen(Palette.Border);
         e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
     }
