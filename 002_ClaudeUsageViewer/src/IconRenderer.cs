@@ -20,8 +20,14 @@ internal static class IconRenderer
 
         // The text is drawn as a path so it can be centred on its ink and narrowed: wide text such
         // as "100" is narrowed to fit instead of made smaller, so it stays tall.
+        // Each character follows the ink of the one before it after a gap of 1/16 of the icon, so
+        // "--" stays two dashes at 16 px.
         using var path = new GraphicsPath();
-        path.AddString(text, FontFamily.GenericSansSerif, (int)FontStyle.Bold, size * 0.8f, PointF.Empty, StringFormat.GenericTypographic);
+        foreach (var character in text)
+        {
+            var left = path.PointCount == 0 ? 0 : path.GetBounds().Right + size / 16f;
+            path.AddString(character.ToString(), FontFamily.GenericSansSerif, (int)FontStyle.Bold, size * 0.8f, new PointF(left, 0), StringFormat.GenericTypographic);
+        }
         var ink = path.GetBounds();
         using var placement = new Matrix();
         placement.Translate(size / 2f, size / 2f);
