@@ -56,10 +56,8 @@ public sealed class ClaudeCodeUsageLog
         var entries = new List<UsageLogEntry>();
         foreach (var file in Directory.EnumerateFiles(projects, "*.jsonl", SearchOption.AllDirectories))
         {
-            // Claude Code may be appending to the file, so writers are allowed while it is read.
-            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
             var number = 0;
-            while (reader.ReadLine() is { } line)
+            foreach (var line in UsageApi.SharedLines(file))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 number++;

@@ -14,9 +14,7 @@ public sealed class ClaudeUsageHistorySource(string profile, string organization
         UsageSnapshot? newest = null;
         if (File.Exists(path))
         {
-            // The app may be appending to the record while it is read.
-            using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-            while (reader.ReadLine() is { } line)
+            foreach (var line in UsageApi.SharedLines(path))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 try

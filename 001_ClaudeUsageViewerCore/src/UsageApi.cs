@@ -80,6 +80,16 @@ internal static class UsageApi
                 observedAt)
             : null;
 
+    /// <summary>The lines of a file that its app may be appending to while it is read.</summary>
+    internal static IEnumerable<string> SharedLines(string path)
+    {
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        while (reader.ReadLine() is { } line)
+        {
+            yield return line;
+        }
+    }
+
     internal static string? Text(JsonElement parent, string name) =>
         parent.ValueKind == JsonValueKind.Object && parent.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()

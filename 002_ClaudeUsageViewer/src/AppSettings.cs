@@ -52,8 +52,9 @@ internal sealed record AppSettings
                 {
                     return fallback;
                 }
-                invalid |= !valid(element);
-                return valid(element) ? value(element) : fallback;
+                var usable = valid(element);
+                invalid |= !usable;
+                return usable ? value(element) : fallback;
             }
             bool IsInteger(JsonElement element) => element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out _);
             bool IsBoolean(JsonElement element) => element.ValueKind is JsonValueKind.True or JsonValueKind.False;

@@ -19,9 +19,9 @@ internal static class IconRenderer
         }
 
         // The text is drawn as a path so it can be centred on its ink and narrowed: wide text such
-        // as "100" is narrowed to fit instead of made smaller, so it stays tall.
-        // Each character follows the ink of the one before it after a gap of 1/16 of the icon, so
-        // "--" stays two dashes at 16 px.
+        // as "100" is narrowed to fit instead of made smaller, so it stays tall. Each character
+        // follows the ink of the one before it after a gap of 1/16 of the icon, so "--" stays two
+        // dashes at 16 px.
         using var path = new GraphicsPath();
         foreach (var character in text)
         {

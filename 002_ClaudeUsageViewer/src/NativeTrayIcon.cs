@@ -71,6 +71,11 @@ internal sealed class NativeTrayIcon : IDisposable
         get => _text;
         set
         {
+            // The presentation sets the same text every second; the shell hears only a change.
+            if (value == _text)
+            {
+                return;
+            }
             _text = value;
             Update();
         }

@@ -27,12 +27,6 @@ internal sealed class ThemedInputBorder : Control
         _editor.SetBounds(8, (Height - _editor.Height) / 2, Width - 16, _editor.Height);
     }
 
-    protected override void OnBackColorChanged(EventArgs e)
-    {
-        base.OnBackColorChanged(e);
-        _editor.BackColor = BackColor;
-    }
-
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
