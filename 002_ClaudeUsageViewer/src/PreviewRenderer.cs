@@ -37,10 +37,12 @@ internal static class PreviewRenderer {
             "Missing weekly data hid five-hour data.");
         RenderForm(details, Path.Combine(outputDirectory, "weekly-unavailable.png"));
         // Moving the clock to exactly the five-hour reset must leave no percentage label except
-        // the "-- %" placeholder.
+        // the "-- %" placeholder and the weekly "60 %", whose reset is still five days out.
         details.UpdateUsage(snapshot, null, null, false, now.AddHours(2));
         Assert(!Descendants(details).OfType<Label>().Any(label => label.Text.EndsWith(" %")
-            && label.Text != "-- %"), "Expired data remained visible.");
+            && label.Text is not ("-- %" or "60 %")), "Expired data remained visible.");
+        Assert(Descendants(details).OfType<Label>().Any(label => label.Text == "60 %"),
+            "Five-hour expiry hid valid weekly quota.");
         Assert(Descendants(details).OfType<Button>().Any(button => button.Text == "使用量確認"),
             "Details has no usage button.");
         CheckUsageRendering(outputDirectory);

@@ -98,7 +98,8 @@ public sealed class UsageLogTests : IDisposable
 
         Assert.True(window.IsFresh(now.AddMinutes(1).AddTicks(-1)));
         Assert.False(window.IsFresh(now.AddMinutes(1)));
-        Assert.False((window with { ResetsAt = null }).IsFresh(now + UsageWindow.MaximumAge));
+        // The weekly window stays valid when the five-hour one resets two hours after both were read.
+        Assert.True(new UsageWindow(40, now.AddDays(5), now).IsFresh(now.AddHours(2)));
         Assert.Equal(0, window.RemainingPercent);
     }
 }
