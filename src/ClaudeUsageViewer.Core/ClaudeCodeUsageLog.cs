@@ -9,7 +9,7 @@ namespace ClaudeUsageViewer.Core;
 public sealed class ClaudeCodeUsageLog
 {
     /// <summary>Days shown in the usage window, today included.</summary>
-    private const int ReportDays = 30;
+    public const int ReportDays = 30;
 
     /// <summary>
     /// USD per million tokens: input, 5-minute cache write, 1-hour cache write, cache read, output.

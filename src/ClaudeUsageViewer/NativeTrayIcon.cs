@@ -20,10 +20,10 @@ internal sealed class NativeTrayIcon : IDisposable
     private const int NiifInfo = 0x01;
     private const int NotifyIconVersion4 = 4;
     private const int CallbackMessage = 0x8000 + 1;
-    private const int NinPopupOpen = 0x406;
-    private const int NinPopupClose = 0x407;
-    private const int WmLButtonUp = 0x202;
-    private const int WmContextMenu = 0x7B;
+    internal const int NinPopupOpen = 0x406;
+    internal const int NinPopupClose = 0x407;
+    internal const int WmLButtonUp = 0x202;
+    internal const int WmContextMenu = 0x7B;
 
     private readonly CallbackWindow _window;
     private readonly uint _id;

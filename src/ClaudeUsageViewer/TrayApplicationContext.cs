@@ -393,7 +393,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
         // The same notification that closes the hover popup in VerifyTrayPresentation must leave
         // the compact window open.
-        _tray.DispatchNotification(0x407);
+        _tray.DispatchNotification(NativeTrayIcon.NinPopupClose);
         if (!firstWindow.Visible)
         {
             throw new InvalidOperationException("Hover-close incorrectly hid the compact window.");
@@ -442,23 +442,23 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
         // Captured so the check can confirm that the popup did not take activation.
         var foreground = Form.ActiveForm;
-        _tray.DispatchNotification(0x406);
+        _tray.DispatchNotification(NativeTrayIcon.NinPopupOpen);
         if (!_popup.Visible || !ReferenceEquals(Form.ActiveForm, foreground))
         {
             throw new InvalidOperationException("Hover popup was not shown without activation.");
         }
         _popup.VerifyLayout();
-        _tray.DispatchNotification(0x407);
+        _tray.DispatchNotification(NativeTrayIcon.NinPopupClose);
         if (_popup.Visible)
         {
             throw new InvalidOperationException("Hover popup did not close.");
         }
-        _tray.DispatchNotification(0x202);
+        _tray.DispatchNotification(NativeTrayIcon.WmLButtonUp);
         if (_details?.Visible != true)
         {
             throw new InvalidOperationException("Left-click did not open details.");
         }
-        _tray.DispatchNotification(0x7B);
+        _tray.DispatchNotification(NativeTrayIcon.WmContextMenu);
         if (!_menu.Visible)
         {
             throw new InvalidOperationException("Right-click did not open the context menu.");

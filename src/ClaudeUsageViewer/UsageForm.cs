@@ -342,6 +342,6 @@ internal sealed class UsageForm : ThemedForm
 					(long)(20 * scale), (long)(random.Next(40_000, 90_000) * scale), 0,
 					(long)(random.Next(1_400_000, 2_600_000) * scale), (long)(random.Next(20_000, 50_000) * scale), false, false));
 		}
-		return ClaudeCodeUsageLog.Aggregate(entries, today, TimeZoneInfo.Local, 30);
+		return ClaudeCodeUsageLog.Aggregate(entries, today, TimeZoneInfo.Local, ClaudeCodeUsageLog.ReportDays);
 	}
 }
