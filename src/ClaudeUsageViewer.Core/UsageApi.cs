@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json;
 
@@ -76,7 +77,7 @@ internal static class UsageApi
         && utilization.ValueKind == JsonValueKind.Number
             ? new UsageWindow(
                 (int)Math.Round(utilization.GetDouble()),
-                Text(window, "resets_at") is { } resetsAt ? DateTimeOffset.Parse(resetsAt, System.Globalization.CultureInfo.InvariantCulture) : null,
+                Text(window, "resets_at") is { } resetsAt ? DateTimeOffset.Parse(resetsAt, CultureInfo.InvariantCulture) : null,
                 observedAt)
             : null;
 

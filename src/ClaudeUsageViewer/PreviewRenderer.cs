@@ -55,7 +55,7 @@ internal static class PreviewRenderer {
         Assert(settings.BackColor == ThemePalette.DarkPalette.Background, "Theme selection did not preview dark mode.");
         RenderForm(settings, Path.Combine(outputDirectory, "settings-dark.png"));
         RenderForm(settings, Path.Combine(outputDirectory, "settings-dark-focused.png"), form => {
-            var editor = (Control)Descendants(form).OfType<TextBox>()
+            var editor = Descendants(form).OfType<TextBox>()
                 .Single(editor => editor.Name == "ClaudeProfileDirectory");
             // Activate, Select and Focus together give the editor real focus. The border check
             // expects Muted on the focused field and Border on the others.
@@ -66,7 +66,7 @@ internal static class PreviewRenderer {
         });
         combo.SelectedIndex = 1;
         RenderForm(settings, Path.Combine(outputDirectory, "settings-light-focused.png"), form => {
-            var editor = (Control)Descendants(form).OfType<TextBox>()
+            var editor = Descendants(form).OfType<TextBox>()
                 .Single(editor => editor.Name == "ClaudeProfileDirectory");
             form.Activate();
             editor.Select();
@@ -121,7 +121,7 @@ internal static class PreviewRenderer {
             try {
                 if (++ticks is 1 or 5) context.ShowDetails();
                 if (ticks == 4) {
-                    var details = System.Windows.Forms.Application.OpenForms
+                    var details = Application.OpenForms
                         .OfType<DetailsForm>().Single();
                     if (!Descendants(details).OfType<Label>().Any(label => label.Text == "75 %"))
                         throw new InvalidOperationException("Background refresh did not update the details window.");
@@ -138,7 +138,7 @@ internal static class PreviewRenderer {
                 if (ticks == 7) {
                     // Single() requires exactly one details window here, so the window closed at
                     // tick 4 must be gone before tick 5 opens another.
-                    System.Windows.Forms.Application.OpenForms.OfType<DetailsForm>()
+                    Application.OpenForms.OfType<DetailsForm>()
                         .Single().Close();
                     timer.Stop();
                     context.ExitThread();
@@ -150,7 +150,7 @@ internal static class PreviewRenderer {
             }
         };
         timer.Start();
-        System.Windows.Forms.Application.Run(context);
+        Application.Run(context);
         if (failure is not null) throw failure;
         File.WriteAllText(Path.Combine(outputDirectory, "ui-verification.txt"),
             "PASS reset detection and deduplication, combined notifications, individual ON/OFF and no replay, Windows notification submission, notification settings persistence, compact full-area drag and topmost, hover popup, native tray, both quota updates and graceful exit.");

@@ -5,7 +5,7 @@ namespace ClaudeUsageViewer;
 internal sealed class TrayApplicationContext : ApplicationContext
 {
     private readonly bool _demo;
-    private readonly System.Windows.Forms.Control _uiAnchor;
+    private readonly Control _uiAnchor;
     private readonly NativeTrayIcon _tray;
     private readonly UsagePopupForm _popup;
     private readonly ContextMenuStrip _menu;
@@ -31,7 +31,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private DateTimeOffset _nextRefresh = DateTimeOffset.MinValue;
     private Task _refreshTask = Task.CompletedTask;
     private CancellationTokenSource? _refreshCancellation;
-    private System.Drawing.Icon? _icon;
+    private Icon? _icon;
     private string? _iconKey;
     private DetailsForm? _details;
     private UsageForm? _usage;
@@ -44,7 +44,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         Action<ResetNotification>? notificationSink = null)
     {
         _demo = demo;
-        _uiAnchor = new System.Windows.Forms.Control();
+        _uiAnchor = new Control();
         // Reading Handle forces the native window to be created now, on the constructing thread,
         // before anything else is built.
         _ = _uiAnchor.Handle;
@@ -86,7 +86,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _menu.Opening += (_, _) => _popup.Hide();
         _tray.MouseClick += (_, e) =>
         {
-            if (e.Button == System.Windows.Forms.MouseButtons.Left)
+            if (e.Button == MouseButtons.Left)
             {
                 ShowDetails();
             }
@@ -106,7 +106,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             UpdatePresentation();
             // Hides the hover popup once the cursor has left the tray icon bounds.
             if (_popup.Visible &&
-                !_tray.GetBounds().Contains(System.Windows.Forms.Cursor.Position))
+                !_tray.GetBounds().Contains(Cursor.Position))
             {
                 _popup.Hide();
             }
@@ -315,9 +315,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
         else
         {
             // An existing window is restored and reloaded rather than replaced.
-            if (_usage.WindowState == System.Windows.Forms.FormWindowState.Minimized)
+            if (_usage.WindowState == FormWindowState.Minimized)
             {
-                _usage.WindowState = System.Windows.Forms.FormWindowState.Normal;
+                _usage.WindowState = FormWindowState.Normal;
             }
             _usage.LoadAsync();
         }
@@ -374,7 +374,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         firstWindow.VerifyInteraction(outputDirectory);
         // The window is moved off the ShowAt position, so a presentation update that repositions
         // it would be detected.
-        var location = firstWindow.Location + new System.Drawing.Size(-30, -20);
+        var location = firstWindow.Location + new Size(-30, -20);
         firstWindow.Location = location;
         var now = DateTimeOffset.UtcNow;
         firstWindow.SetPresentation(TrayPresentation.Create(new UsageSnapshot(
@@ -464,9 +464,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
             throw new InvalidOperationException("Right-click did not open the context menu.");
         }
         _menu.Update();
-        using (var bitmap = new System.Drawing.Bitmap(_menu.Width, _menu.Height))
+        using (var bitmap = new Bitmap(_menu.Width, _menu.Height))
         {
-            _menu.DrawToBitmap(bitmap, new System.Drawing.Rectangle(System.Drawing.Point.Empty, _menu.Size));
+            _menu.DrawToBitmap(bitmap, new Rectangle(Point.Empty, _menu.Size));
             bitmap.Save(Path.Combine(outputDirectory, "tray-menu.png"), ImageFormat.Png);
             _menu.Close();
         }
@@ -647,7 +647,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 : null;
             // _closing is rechecked because ExitThreadCore closes this dialog, which also ends
             // ShowDialog.
-            if (dialog.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK || _closing)
+            if (dialog.ShowDialog(owner) != DialogResult.OK || _closing)
             {
                 return;
             }

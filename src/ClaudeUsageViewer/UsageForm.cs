@@ -198,10 +198,9 @@ internal sealed class UsageForm : ThemedForm
 		double totalCost = days.Sum(day => day.Cost);
 		int totalMessages = days.Sum(day => day.Messages);
 		// The first and last day are read only when at least one day exists.
-		string range = days.Count == 0 ? "使用記録がありません。"
+		string text = days.Count == 0 ? "使用記録がありません。"
 			: $"{days[0].Date:yyyy/MM/dd}〜{days[^1].Date:yyyy/MM/dd}\u3000合計 {Money(totalCost)}・{totalMessages:N0}メッセージ\u3000"
 			  + "（このPCのClaude Codeの記録。コストはAPI料金で換算した目安です）";
-		string text = range;
 		// Models without a known price add nothing to the cost, and the status line names them so
 		// the total is not taken as complete.
 		if (report.UnpricedModels.Count > 0)
