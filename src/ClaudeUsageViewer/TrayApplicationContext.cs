@@ -9,8 +9,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly NativeTrayIcon _tray;
     private readonly UsagePopupForm _popup;
     private readonly ContextMenuStrip _menu;
-    private readonly ToolStripMenuItem _summary;
-    private readonly ToolStripMenuItem _reset;
+    private readonly ToolStripMenuItem _fiveHourSummary;
+    private readonly ToolStripMenuItem _fiveHourReset;
     private readonly ToolStripMenuItem _weeklySummary;
     private readonly ToolStripMenuItem _weeklyReset;
     private readonly ToolStripMenuItem _refreshMenu;
@@ -53,14 +53,14 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _refreshMenu = new ToolStripMenuItem("今すぐ更新", null, (_, _) => BeginRefresh());
         _popup = new UsagePopupForm();
         _menu = new ContextMenuStrip();
-        _summary = new ToolStripMenuItem { Enabled = false };
-        _reset = new ToolStripMenuItem { Enabled = false };
+        _fiveHourSummary = new ToolStripMenuItem { Enabled = false };
+        _fiveHourReset = new ToolStripMenuItem { Enabled = false };
         _weeklySummary = new ToolStripMenuItem { Enabled = false };
         _weeklyReset = new ToolStripMenuItem { Enabled = false };
         _menu.Items.AddRange(
         [
-            _summary,
-            _reset,
+            _fiveHourSummary,
+            _fiveHourReset,
             new ToolStripSeparator(),
             _weeklySummary,
             _weeklyReset,
@@ -250,8 +250,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
             _iconKey = iconKey;
         }
 
-        _summary.Text = presentation.FiveHourSummary;
-        _reset.Text = presentation.FiveHourReset;
+        _fiveHourSummary.Text = presentation.FiveHourSummary;
+        _fiveHourReset.Text = presentation.FiveHourReset;
         _weeklySummary.Text = presentation.WeeklySummary;
         _weeklyReset.Text = presentation.WeeklyReset;
         _tray.Text = presentation.ToolTip;
